@@ -94,9 +94,9 @@ static class Patcher
 		done += TrArg(csMod, tr, "Notes", "setMyNotes", "Drop");
 		done += TrArg(csMod, tr, "Fungus.SayDialog", "SetCharacterName", "UI");
 		Console.WriteLine("Assembly-CSharp: " + done + " methods patched");
-		// Twelve is three Say-like OnEnter methods, plus Writer.Awake, plus seven TrArg targets,
+		// Eleven is three Say-like OnEnter methods, plus Writer.Awake, plus seven TrArg targets,
 		// when each has exactly one method with a body of that name.
-		if (done < 12) { Console.WriteLine("ERROR: expected at least 12 patched methods"); return 3; }
+		if (done < 11) { Console.WriteLine("ERROR: expected at least 11 patched methods"); return 3; }
 		WriteTo(csMod, csPath);
 
 		// ---------- Unity.TextMeshPro ----------
