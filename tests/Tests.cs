@@ -52,12 +52,16 @@ public class Tests : IDisposable
 	{
 		string o;
 		Assert.Equal(0, Run(PatcherExe, out o, "patch", data));
-		foreach (var t in new[] { Tuple.Create("ja.tsv", ja), Tuple.Create("ja_frag.tsv", frag) }) {
-			string path = Path.Combine(mmjp, t.Item1);
-			if (t.Item2 == null) File.Delete(path); else File.WriteAllText(path, t.Item2);
-		}
+		Table("ja.tsv", ja);
+		Table("ja_frag.tsv", frag);
 		Run(Path.Combine(managed, "Game.exe"), out o, texts);
 		return o;
+	}
+
+	void Table(string name, string text)
+	{
+		string path = Path.Combine(mmjp, name);
+		if (text == null) File.Delete(path); else File.WriteAllText(path, text);
 	}
 
 	[Fact]
