@@ -120,11 +120,11 @@ public class Tests : IDisposable
 	[Fact]
 	public void TmpTextIsTranslatedAndTheThemeFontFallsBackToTheJapaneseFont()
 	{
-		string o = Game("Hello\tこんにちは\nBye\t漢字…", null, "Hello");
+		string o = Game("Hello\tこんにちは\nBye\t漢字…", "Night\t夜", "Hello");
 		Assert.Contains("TMP: こんにちは\n", o);
 		Assert.Contains("Fallbacks: JP Static SDF\n", o);
-		// The 191 kana, 漢, 字 and the ellipsis.
-		Assert.Contains("[MMJP] JP font built: chars 194 hasあ=True\n", o);
+		// The 191 kana, 漢, 字, the ellipsis and 夜 from the fragments.
+		Assert.Contains("[MMJP] JP font built: chars 195 hasあ=True\n", o);
 	}
 
 	[Fact]

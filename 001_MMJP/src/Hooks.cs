@@ -265,9 +265,10 @@ namespace MMJP
         static TMPro.TMP_FontAsset BuildJp(string fp, TMPro.TMP_FontAsset template)
         {
             HashSet<char> need = new HashSet<char>();
-            foreach (KeyValuePair<string, string> kv in exact)
+            List<string> vals = new List<string>(exact.Values);
+            foreach (string[] f in frag) vals.Add(f[1]);
+            foreach (string ja in vals)
             {
-                string ja = kv.Value;
                 for (int i = 0; i < ja.Length; i++)
                 {
                     char c = ja[i];
