@@ -10,7 +10,7 @@ using Xunit;
 public class Tests : IDisposable
 {
 	static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-	static readonly string PatcherExe = Path.Combine(Root, "002_part/bin/Debug/net48/Patcher.exe");
+	static readonly string PatcherExe = Path.Combine(Root, "Patcher/bin/Debug/net48/Patcher.exe");
 	readonly string tmp = Path.Combine(Path.GetTempPath(), "mmjp-" + Guid.NewGuid().ToString("N"));
 	readonly string data, managed, mmjp;
 
