@@ -67,24 +67,24 @@ static class Patcher
 		var onSayM = hookType.Methods.First(m => m.Name == "OnSay");
 		var onWriterM = hookType.Methods.First(m => m.Name == "OnWriter");
 		var onTmpM = hookType.Methods.First(m => m.Name == "OnTmp");
-		CheckCorlib(hooksMod, managed);
+		CheckApi(hooksMod, managed);
 
 		// ---------- Assembly-CSharp ----------
 		var csMod = ModuleDefinition.ReadModule(csPath + ".mmjp-orig", rp);
 		var tr = csMod.ImportReference(trM);
-		var saA = csMod.ImportReference(onSayM);
-		var wrA = csMod.ImportReference(onWriterM);
+		var onSay = csMod.ImportReference(onSayM);
+		var onWriter = csMod.ImportReference(onWriterM);
 		int done = 0;
 		foreach (var t in new[] { "Fungus.Say", "Fungus.SheSays", "Fungus.IThink" })
 			done += InsertPrologue(csMod, t, "OnEnter", il => {
 				var first = il.Body.Instructions[0];
 				il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
-				il.InsertBefore(first, il.Create(OpCodes.Call, saA));
+				il.InsertBefore(first, il.Create(OpCodes.Call, onSay));
 			});
 		done += InsertPrologue(csMod, "Fungus.Writer", "Awake", il => {
 			var first = il.Body.Instructions[0];
 			il.InsertBefore(first, il.Create(OpCodes.Ldarg_0));
-			il.InsertBefore(first, il.Create(OpCodes.Call, wrA));
+			il.InsertBefore(first, il.Create(OpCodes.Call, onWriter));
 		});
 		done += TrArg(csMod, tr, "Fungus.MenuDialog", "AddOption", "Menu");
 		done += TrArg(csMod, tr, "Computer", "receiveImage", "Drop");
@@ -200,7 +200,7 @@ static class Patcher
 				// jumps to the exit also run the hook.
 				foreach (var ins in m.Body.Instructions) {
 					if (ins == load) continue;
-					if (ins.Operand == (object)ret) ins.Operand = load;
+					if (ins.Operand == ret) ins.Operand = load;
 					else if (ins.Operand is Instruction[]) {
 						var arr = (Instruction[])ins.Operand;
 						for (int i = 0; i < arr.Length; i++) if (arr[i] == ret) arr[i] = load;
@@ -234,7 +234,7 @@ static class Patcher
 		return d;
 	}
 
-	static void CheckCorlib(ModuleDefinition mm, string managed)
+	static void CheckApi(ModuleDefinition mm, string managed)
 	{
 		int bad = 0;
 		var seen = new HashSet<string>();
