@@ -62,12 +62,12 @@ namespace MMJP
                     // A tab at index 0 means an empty key, and no tab means no value, so both
                     // kinds of line are skipped.
                     if (tab <= 0) continue;
-                    string jp = Unescape(line.Substring(0, tab));
+                    string en = Unescape(line.Substring(0, tab));
                     string ja = Unescape(line.Substring(tab + 1));
                     // Fragments keep file order. For exact entries a later duplicate key
                     // overwrites an earlier one.
-                    if (isFrag) frag.Add(new string[] { jp, ja });
-                    else exact[jp] = ja;
+                    if (isFrag) frag.Add(new string[] { en, ja });
+                    else exact[en] = ja;
                 }
             }
         }
@@ -125,8 +125,8 @@ namespace MMJP
             // and LF. For example, "  Hi\n" becomes the translation followed by "\n".
             if (core.Length > 0 && core.Length != s.Length)
             {
-                if ((exact.TryGetValue("[" + group + "]" + core, out v)
-                    || exact.TryGetValue(core, out v)))
+                if (exact.TryGetValue("[" + group + "]" + core, out v)
+                    || exact.TryGetValue(core, out v))
                 {
                     int left = 0;
                     while (left < s.Length && (s[left] == ' ' || s[left] == '\n' || s[left] == '\r')) left++;
@@ -178,7 +178,7 @@ namespace MMJP
             Log("UNTR " + k);
         }
 
-        /// <summary>Entry point A. Reassigns the say's storyText before it is used.</summary>
+        /// <summary>Entry point for dialogue. Reassigns the say's storyText before it is used.</summary>
         public static void OnSay(object say)
         {
             try
@@ -206,7 +206,7 @@ namespace MMJP
             catch (Exception e) { if (logged.Add("say")) Log("OnSay failed: " + e); }
         }
 
-        /// <summary>Entry point B. Turns off the writer's whole-word mode.</summary>
+        /// <summary>Entry point for the typewriter. Turns off the writer's whole-word mode.</summary>
         public static void OnWriter(object w)
         {
             try
@@ -222,7 +222,7 @@ namespace MMJP
             catch (Exception e) { if (logged.Add("writer")) Log("OnWriter failed: " + e); }
         }
 
-        /// <summary>Entry point C. Translates TMP text and adds the Japanese fallback font.</summary>
+        /// <summary>Entry point for other text. Translates TMP text and adds the Japanese fallback font.</summary>
         public static void OnTmp(object o)
         {
             try
@@ -329,14 +329,14 @@ namespace MMJP
                 UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, tex, null
             };
             bool ok = (bool)add.Invoke(null, args);
-            UnityEngine.TextCore.Glyph[] added2 =
+            UnityEngine.TextCore.Glyph[] glyphs =
                 (UnityEngine.TextCore.Glyph[])args[7];
             tex.Apply(false, false);
             Log("glyphs wanted " + toAdd.Count + " added " +
-                (added2 == null ? -1 : added2.Length) + " ok=" + ok);
-            // Glyphs that did not fit are missing from added2. Building stops only when none at
+                (glyphs == null ? -1 : glyphs.Length) + " ok=" + ok);
+            // Glyphs that did not fit are missing from the array. Building stops only when none at
             // all were placed.
-            if (added2 == null || added2.Length == 0) return null;
+            if (glyphs == null || glyphs.Length == 0) return null;
 
             TMPro.TMP_FontAsset a = UnityEngine.ScriptableObject
                 .CreateInstance<TMPro.TMP_FontAsset>();
@@ -358,10 +358,10 @@ namespace MMJP
             // Map each character to its glyph by glyph index.
             Dictionary<uint, UnityEngine.TextCore.Glyph> byIdx =
                 new Dictionary<uint, UnityEngine.TextCore.Glyph>();
-            for (int i = 0; i < added2.Length; i++)
+            for (int i = 0; i < glyphs.Length; i++)
             {
-                a.glyphTable.Add(added2[i]);
-                byIdx[added2[i].index] = added2[i];
+                a.glyphTable.Add(glyphs[i]);
+                byIdx[glyphs[i].index] = glyphs[i];
             }
             foreach (KeyValuePair<uint, uint> m in map)
             {
